@@ -235,7 +235,7 @@ namespace PruneDM2Cache
             }
         }
 
-        public static void logAndPrint(string function, string message,int logLevel)
+        public static void logAndPrint(string function, string message,int logLevel = 1)
         {
             Console.WriteLine(message);
             getLogger().DebugLvl(function, logLevel, message);
