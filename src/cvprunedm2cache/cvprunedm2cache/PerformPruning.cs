@@ -90,6 +90,7 @@ namespace PruneDM2Cache
                             return;
                         }
                     }
+                    cacheFilePath = DM2WebLib.dmConf.getRestoreFolderPath(Util.InstanceName);
                     SpawnThread();
                     bool disablePruneFile = DM2WebDB.dmSetting.GetSettingBoolValue("DISABLE_ORPHAN_PRUNE_FILES", false);
                     if (!disablePruneFile)
