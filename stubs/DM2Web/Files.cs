@@ -50,15 +50,18 @@ namespace DM2WebLib
 
         public static List<string> GetAllFiles(string path, bool recursive) => GetAllFiles(path, new HashSet<string>(), recursive);
 
-        // The files under path, leaving out the folders to skip.
+        // The files under path, leaving out the folders to skip. As on the Windows servers that the
+        // maker's library runs on, listing a folder leaves its last access time as it was.
         public static List<string> GetAllFiles(string path, HashSet<string> foldersToSkip, bool recursive)
         {
+            DateTime accessed = Directory.GetLastAccessTimeUtc(path);
             var files = new List<string>(Directory.GetFiles(path));
             if (recursive)
             {
                 foreach (string folder in Directory.GetDirectories(path).Where(folder => !foldersToSkip.Contains(folder)))
                     files.AddRange(GetAllFiles(folder, foldersToSkip, true));
             }
+            Directory.SetLastAccessTimeUtc(path, accessed);
             return files;
         }
 
