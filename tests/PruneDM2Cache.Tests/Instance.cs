@@ -127,3 +127,37 @@ namespace PruneDM2Cache.Tests
     [CollectionDefinition("sql")]
     public class SqlCollection : ICollectionFixture<SqlServer> { }
 }
+
+namespace PruneDM2Cache.Tests
+{
+    // An index server: a local HTTP server that answers every request with 200 and keeps "METHOD path body".
+    sealed class IndexServer : IDisposable
+    {
+        public readonly string Url = $"http://127.0.0.1:{Instance.FreePort()}/";
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Requests = new();
+        readonly HttpListener listener = new();
+
+        public IndexServer()
+        {
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var context = listener.GetContext();
+                        Requests.Enqueue($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {new StreamReader(context.Request.InputStream).ReadToEnd()}");
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => listener.Close();
+    }
+}
