@@ -42,26 +42,33 @@ namespace DM2WebLib
     {
         public static bool Exists(string path) => Directory.Exists(path);
 
-        public static string[] GetFileSystemEntries(string path) => Directory.GetFileSystemEntries(path);
+        // As on the Windows servers that the maker's library runs on, listing a folder leaves its
+        // last access time as it was (on Linux, relatime marks a listed folder accessed).
+        private static string[] List(string path, Func<string, string[]> list)
+        {
+            DateTime accessed = Directory.GetLastAccessTimeUtc(path);
+            string[] entries = list(path);
+            Directory.SetLastAccessTimeUtc(path, accessed);
+            return entries;
+        }
 
-        public static string[] GetDirectories(string path) => Directory.GetDirectories(path);
+        public static string[] GetFileSystemEntries(string path) => List(path, Directory.GetFileSystemEntries);
+
+        public static string[] GetDirectories(string path) => List(path, Directory.GetDirectories);
 
         public static DateTime GetLastAccessTimeUtc(string path) => Directory.GetLastAccessTimeUtc(path);
 
         public static List<string> GetAllFiles(string path, bool recursive) => GetAllFiles(path, new HashSet<string>(), recursive);
 
-        // The files under path, leaving out the folders to skip. As on the Windows servers that the
-        // maker's library runs on, listing a folder leaves its last access time as it was.
+        // The files under path, leaving out the folders to skip.
         public static List<string> GetAllFiles(string path, HashSet<string> foldersToSkip, bool recursive)
         {
-            DateTime accessed = Directory.GetLastAccessTimeUtc(path);
-            var files = new List<string>(Directory.GetFiles(path));
+            var files = new List<string>(List(path, Directory.GetFiles));
             if (recursive)
             {
-                foreach (string folder in Directory.GetDirectories(path).Where(folder => !foldersToSkip.Contains(folder)))
+                foreach (string folder in GetDirectories(path).Where(folder => !foldersToSkip.Contains(folder)))
                     files.AddRange(GetAllFiles(folder, foldersToSkip, true));
             }
-            Directory.SetLastAccessTimeUtc(path, accessed);
             return files;
         }
 
@@ -85,9 +92,9 @@ namespace DM2WebLib
         {
             if (!Directory.Exists(path))
                 return;
-            foreach (string folder in Directory.GetDirectories(path))
+            foreach (string folder in GetDirectories(path))
                 DeleteEmptyDirectoryRecursive(folder, foldersToKeep, foldersToKeep.Contains(folder));
-            if (!keepPath && !Directory.EnumerateFileSystemEntries(path).Any())
+            if (!keepPath && GetFileSystemEntries(path).Length == 0)
                 Directory.Delete(path);
         }
     }

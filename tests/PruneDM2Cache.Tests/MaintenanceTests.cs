@@ -114,8 +114,6 @@ namespace PruneDM2Cache.Tests
         {
             using var instance = new Instance(sql.Port);
             instance.Setting("PRUNE_CI_ITEMS_InHrs", "1");
-            // Without the orphan pass, whose listing of the cache would mark the CICache folders accessed.
-            instance.Setting("DISABLE_ORPHAN_PRUNE_FILES", "true");
             instance.CacheFile("ScvmmPackage/old/package.zip");
             instance.CacheFile("ScvmmPackage/new/package.zip");
             Directory.SetLastWriteTimeUtc(Path.Combine(instance.Cache, "ScvmmPackage", "old"), DateTime.UtcNow.AddDays(-10));
