@@ -85,6 +85,7 @@ namespace PruneDM2Cache
                         {
                             bool bId = true;
                             int rowId = row.Field<int?>("id") ?? 0;
+                            lastResultId = Math.Max(lastResultId, rowId);
                             string sPath = row.Field<string>("localPath") ?? string.Empty;
                             bool bBackedup = row.Field<int?>("isBackedup") == 1;
                             if (rowId > 0 && !string.IsNullOrWhiteSpace(sPath))
@@ -134,7 +135,6 @@ namespace PruneDM2Cache
                         }
                         if (lstSyncinfoIdsToDelete.Any())
                         {
-                            lastResultId = lstSyncinfoIdsToDelete.Max();
                             objDmSyncUploadInfo.DeleteSyncInfoByIds(lstSyncinfoIdsToDelete);
                         }
                     }

@@ -22,8 +22,9 @@ namespace PruneDM2Cache.Tests
             string excludedDownload = instance.CacheFile("EdgeDownloadCache/d/excluded", hoursOld: 3);
             string backedUpDownload = instance.CacheFile("EdgeDownloadCache/d/backedup", hoursOld: 3);
             string newDownload = instance.CacheFile("EdgeDownloadCache/d/new", hoursOld: 1);
-            instance.Sql($@"INSERT INTO syncUploadInfo (localPath, isBackedup) VALUES ('{backedUp}', 1), ('{notBackedUp}', 0);
+            instance.Sql($@"INSERT INTO syncUploadInfo (localPath, isBackedup) VALUES ('', 1), ('{backedUp}', 1), ('{notBackedUp}', 0);
                 INSERT INTO containerItem (local_path, isDownloaded, isBackedup) VALUES ('{excludedDownload}', 1, 0), ('{backedUpDownload}', 1, 1)");
+            instance.Setting("BATCH_COUNT_FOR_SYNCUPLOADCACHE_FOLDER", "1"); // full batches, the first of them deleting no row
             instance.Setting("ENABLE_EDGE_PREVIEW_CACHE_ITEMS_PRUNE", "true");
             instance.Setting("PRUNE_AGGRESSIVE_PREVIEWCACHE_ITEMS_InHrs", "24");
             instance.Setting("PRUNE_FILE_SIZE_IN_BYTES", "10");
@@ -33,7 +34,7 @@ namespace PruneDM2Cache.Tests
             Assert.False(File.Exists(backedUp));
             Assert.True(File.Exists(notBackedUp));
             Assert.False(File.Exists(lck) || File.Exists(mdataLck));
-            Assert.Equal(0L, instance.Scalar("SELECT COUNT(*) FROM syncUploadInfo"));
+            Assert.Equal(0L, instance.Scalar("SELECT COUNT(*) FROM syncUploadInfo WHERE localPath <> ''"));
             Assert.False(Directory.Exists(Path.Combine(instance.Cache, "SyncUploadCache", "empty")));
             Assert.False(File.Exists(oldPreview) || File.Exists(largePreview));
             Assert.True(File.Exists(newPreview));

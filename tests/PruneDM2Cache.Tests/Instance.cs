@@ -81,9 +81,12 @@ namespace PruneDM2Cache.Tests
         public string Run(params string[] args)
         {
             using var process = Start(Root, args);
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000), "PruneDM2Cache did not end");
-            return output;
+            var output = process.StandardOutput.ReadToEndAsync();
+            bool ended = process.WaitForExit(60000);
+            if (!ended)
+                process.Kill();
+            Assert.True(ended, "PruneDM2Cache did not end");
+            return output.Result;
         }
 
         public static int FreePort()
