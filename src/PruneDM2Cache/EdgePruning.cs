@@ -90,12 +90,11 @@ namespace PruneDM2Cache
                             bool bBackedup = row.Field<int?>("isBackedup") == 1;
                             if (rowId > 0 && !string.IsNullOrWhiteSpace(sPath))
                             {
-                                string filePath = sPath;
-                                if (bBackedup && CVFile.Exists(filePath))
+                                if (bBackedup && CVFile.Exists(sPath))
                                 {
-                                    if (!CVFile.TryDelete(filePath))
+                                    if (!CVFile.TryDelete(sPath))
                                     {
-                                        Util.getLogger().DebugLvl("EdgePruning:PruneSyncUploadFiles", 2, "Failed to delete file [{0}] ", filePath);
+                                        Util.getLogger().DebugLvl("EdgePruning:PruneSyncUploadFiles", 2, "Failed to delete file [{0}] ", sPath);
                                         bId = false;
                                     }
                                     else
@@ -167,11 +166,7 @@ namespace PruneDM2Cache
                     else
                         hrs = dmSetting.GetSettingIntValue("PRUNE_PREVIEWCACHE_ITEMS_InHrs", DEFAULT_PREVIEW_CACHE_IN_HRS);
                     Util.getLogger().DebugLvl(fn, 1, "Prune for Preview cache folder items started, with interval [{0}] for path [{1}]..", hrs, previewCachePath);
-                    long interval;
-                    DateTime dtNow = DateTime.Now;
-                    dtNow = dtNow.AddHours(-hrs);
-                    dtNow = dtNow.ToUniversalTime();
-                    interval = dtNow.ToFileTimeUtc();
+                    long interval = DateTime.Now.AddHours(-hrs).ToUniversalTime().ToFileTimeUtc();
                     if (CVDirectory.Exists(previewCachePath))
                     {
                         List<string> previewcacheItemsPruneList = new List<string>();
@@ -182,8 +177,7 @@ namespace PruneDM2Cache
                         {
                             if (CVFile.Exists(file))
                             {                                
-                                dtNow = CVFile.GetLastWriteTimeUtc(file);
-                                if (dtNow.ToFileTimeUtc() < interval || CVFile.GetSize(file) > pruneFileSize)
+                                if (CVFile.GetLastWriteTimeUtc(file).ToFileTimeUtc() < interval || CVFile.GetSize(file) > pruneFileSize)
                                 {
                                     previewcacheItemsPruneList.Add(file);
                                     totalIdentifiedCount++;
@@ -239,8 +233,7 @@ namespace PruneDM2Cache
                 Util.logAndPrint("RemoveExcludedItemsFromDownloadCachePruneList", string.Format("Downloaded files not yet backed up count: [{0}], lastResultId: [{1}]",
                     downloadedNotBackedupCacheItemsTable.Rows.Count, lastResultId));
 
-                List<string> itemsExclusionList = new List<string>();
-                itemsExclusionList = (from row in downloadedNotBackedupCacheItemsTable.AsEnumerable()
+                List<string> itemsExclusionList = (from row in downloadedNotBackedupCacheItemsTable.AsEnumerable()
                                       select row.Field<string>(dmResultSet.Columns.local_path.ToString()))
                                       .Where(path => path.Contains(Path.Combine(cacheFilePath, "EdgeDownloadCache"))).ToList();
 
@@ -268,14 +261,10 @@ namespace PruneDM2Cache
 
                     foreach (string file in CVDirectory.GetAllFiles(downloadCachePath, true))
                     {
-                        DateTime dtNow = DateTime.Now;
-                        dtNow = dtNow.AddHours(-DEFAULT_DOWNLOAD_CACHE_PRUNE_IN_HRS);
-                        dtNow = dtNow.ToUniversalTime();
-                        intervalTimePeriod = dtNow.ToFileTimeUtc();
+                        intervalTimePeriod = DateTime.Now.AddHours(-DEFAULT_DOWNLOAD_CACHE_PRUNE_IN_HRS).ToUniversalTime().ToFileTimeUtc();
                         if (CVFile.Exists(file))
                         {
-                            dtNow = CVFile.GetLastWriteTimeUtc(file);
-                            if (dtNow.ToFileTimeUtc() < intervalTimePeriod)
+                            if (CVFile.GetLastWriteTimeUtc(file).ToFileTimeUtc() < intervalTimePeriod)
                             {
                                 Util.logAndPrint("EdgePruning:PruneEdgeDownloadCache", string.Format("Adding file [{0}] to prune list.", file), 5);
                                 itemsPruneList.Add(file);
