@@ -83,7 +83,7 @@ namespace PruneDM2Cache
                         Util.getLogger().DebugLvl("EdgePruning:PruneSyncUploadFiles", 2, "Total row [{0}] with maxId [{1}] ", currentResultCount, lastResultId);
                         foreach (DataRow row in syncuploadTable.Rows)
                         {
-                            bool bId = true;
+                            bool bDeleteRow = true;
                             int rowId = row.Field<int?>("id") ?? 0;
                             lastResultId = Math.Max(lastResultId, rowId);
                             string sPath = row.Field<string>("localPath") ?? string.Empty;
@@ -95,7 +95,7 @@ namespace PruneDM2Cache
                                     if (!CVFile.TryDelete(sPath))
                                     {
                                         Util.getLogger().DebugLvl("EdgePruning:PruneSyncUploadFiles", 2, "Failed to delete file [{0}] ", sPath);
-                                        bId = false;
+                                        bDeleteRow = false;
                                     }
                                     else
                                         totalBackedupFilesCount++;
@@ -109,7 +109,7 @@ namespace PruneDM2Cache
                                         if (!CVFile.TryDelete(lckFile))
                                         {
                                             Util.getLogger().DebugLvl("EdgePruning:PruneSyncUploadFiles", 2, "Failed to delete lck file [{0}] ", lckFile);
-                                            bId = false;
+                                            bDeleteRow = false;
                                         }
                                         else
                                             totalLckFilesCount++;
@@ -119,14 +119,14 @@ namespace PruneDM2Cache
                                         if (!CVFile.TryDelete(mdataLckFile))
                                         {
                                             Util.getLogger().DebugLvl("EdgePruning:PruneSyncUploadFiles", 2, "Failed to delete mdata file [{0}] ", mdataLckFile);
-                                            bId = false;
+                                            bDeleteRow = false;
                                         }
                                         else
                                             totalMdataFilesCount++;
                                     }
                                 }
 
-                                if (bId)
+                                if (bDeleteRow)
                                 {
                                     lstSyncinfoIdsToDelete.Add(rowId);
                                 }
