@@ -296,7 +296,6 @@ namespace PruneDM2Cache
                 {
                     if (useOldPruneLogic)
                     {
-                        DateTime Start = DateTime.Now;
                         long nDaysOld = DateTime.Now.AddDays(-(PerformPruning.NDaysToCheck)).ToUniversalTime().ToFileTimeUtc();
 
                         List<string> ignoreFolder = getIgnoreFolderList();
@@ -600,7 +599,7 @@ namespace PruneDM2Cache
                 var filePathColName = "filePath";
                 DataColumn filePathColumn = new DataColumn(filePathColName, typeof(string));
                 sourceTable.Columns.Add(filePathColumn);
-                foreach (string file in cacheFilePathList.OrderBy(item => item.ToLower()).Select(item => item))
+                foreach (string file in cacheFilePathList.OrderBy(item => item.ToLower()))
                 {
                     sourceTable.Rows.Add(file);
                 }
@@ -610,7 +609,7 @@ namespace PruneDM2Cache
                 while (startFrom < cacheFilePathlistCount)
                 {
                     Util.getLogger().DebugLvl(function, 1, "Start count [{0}]", startFrom);
-                    DataRow[] rows = sourceTable.AsEnumerable().Select(row => row).Take(retrive).ToArray();
+                    DataRow[] rows = sourceTable.AsEnumerable().Take(retrive).ToArray();
                     var pageList = rows.Select(column => column.Field<string>(filePathColumn)).ToArray();
                     if (pageList != null && pageList.Count() > 0)
                     {
