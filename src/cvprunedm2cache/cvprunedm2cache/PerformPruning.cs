@@ -467,14 +467,14 @@ namespace PruneDM2Cache
                 {
                     #region FILE FILTER FOR RETRIEVAL
                     //get the nhr filter condition
-                    long nHoursOld = DateTime.Now.AddDays(-(PerformPruning.NDaysToCheck)).ToUniversalTime().ToFileTimeUtc();
+                    long nDaysOld = DateTime.Now.AddDays(-(PerformPruning.NDaysToCheck)).ToUniversalTime().ToFileTimeUtc();
                     HashSet<string> ignoreFolder = new HashSet<string>(getIgnoreFolderList());
 
                     DateTime dtStart = DateTime.Now;
                     foreach (var file in CVDirectory.GetAllFiles(cacheFilePath, ignoreFolder, true))
                     {
                         totalCount++;
-                        if (CVFile.Exists(file) && !ignoreFolder.Any(s => file.StartsWith(s, StringComparison.InvariantCultureIgnoreCase)) && (CVFile.GetLastWriteTimeUtc(file).ToFileTimeUtc() < nHoursOld))
+                        if (CVFile.Exists(file) && !ignoreFolder.Any(s => file.StartsWith(s, StringComparison.InvariantCultureIgnoreCase)) && (CVFile.GetLastWriteTimeUtc(file).ToFileTimeUtc() < nDaysOld))
                         {
                             pageList.Add(file);
                             if (pageList.Count >= batchCount)
@@ -610,7 +610,7 @@ namespace PruneDM2Cache
                 {
                     Util.getLogger().DebugLvl(function, 1, "Start count [{0}]", startFrom);
                     DataRow[] rows = sourceTable.AsEnumerable().Take(retrive).ToArray();
-                    var pageList = rows.Select(column => column.Field<string>(filePathColumn)).ToArray();
+                    var pageList = rows.Select(row => row.Field<string>(filePathColumn)).ToArray();
                     if (pageList != null && pageList.Count() > 0)
                     {
                         XElement sXMLList = new XElement("PathList",
@@ -758,7 +758,7 @@ namespace PruneDM2Cache
         {
             string folderPath = Path.Combine(cacheFilePath, "CICache");
             int nHoursOld = DM2WebDB.dmSetting.GetSettingIntValue("PRUNE_CI_ITEMS_InHrs", 24);
-            long nHoursOldInMinutes = DateTime.Now.AddHours(-(nHoursOld)).ToUniversalTime().ToFileTimeUtc();
+            long nHrsOld = DateTime.Now.AddHours(-(nHoursOld)).ToUniversalTime().ToFileTimeUtc();
             int retrieveBatchSize = 1000;
             int totalDeleteCount = 0;
 
@@ -771,7 +771,7 @@ namespace PruneDM2Cache
                     {
                         if (CVFile.Exists(file))
                         {
-                            if (CVFile.GetLastAccessTimeUtc(file).ToFileTimeUtc() < nHoursOldInMinutes)
+                            if (CVFile.GetLastAccessTimeUtc(file).ToFileTimeUtc() < nHrsOld)
                             {
                                 pageList.Add(file);
                                 if (pageList.Count >= retrieveBatchSize)
@@ -795,7 +795,7 @@ namespace PruneDM2Cache
 
                     if (!string.IsNullOrWhiteSpace(directory))
                     {
-                        if (CVDirectory.GetLastAccessTimeUtc(directory).ToFileTimeUtc() < nHoursOldInMinutes)
+                        if (CVDirectory.GetLastAccessTimeUtc(directory).ToFileTimeUtc() < nHrsOld)
                         {
                             CVDirectory.DeleteEmptyDirectoryRecursive(directory, true);
                             if (CVDirectory.Exists(directory))
@@ -827,14 +827,14 @@ namespace PruneDM2Cache
                     int pruneInHrs = dmSetting.GetSettingIntValue("PRUNE_EDISCOVERY_EXPORT_FILE_InHours", DEFAULT_EDISCOVERY_EXPORT_CACHE_PRUNE_IN_HRS);
                     long pruneToFileTimeUTCInHrs = DateTime.Now.AddHours(-(pruneInHrs)).ToUniversalTime().ToFileTimeUtc();
 
-                    foreach (var directory in CVDirectory.GetAllFiles(folderPath, true))
+                    foreach (var file in CVDirectory.GetAllFiles(folderPath, true))
                     {
-                        if (CVFile.Exists(directory))
+                        if (CVFile.Exists(file))
                         {
-                            if (CVFile.GetLastWriteTimeUtc(directory).ToFileTimeUtc() < pruneToFileTimeUTCInHrs)
+                            if (CVFile.GetLastWriteTimeUtc(file).ToFileTimeUtc() < pruneToFileTimeUTCInHrs)
                             {
-                                Util.logAndPrint("EdgePruning:PruneEdgeDownloadCache", String.Format("Adding file [{0}] to prune list.", directory), TRACING_LEVEL.VERVERBOSE);
-                                pageList.Add(directory);
+                                Util.logAndPrint("EdgePruning:PruneEdgeDownloadCache", String.Format("Adding file [{0}] to prune list.", file), TRACING_LEVEL.VERVERBOSE);
+                                pageList.Add(file);
                                 fileCount++;
                                 if (pageList.Count >= retrieveBatchSize)
                                 {
