@@ -58,10 +58,10 @@ namespace PruneDM2Cache
                 string serverWarmUpEnabled = Util.GetArgument("-W","WARM_UP_SEARCH_SERVERS");
                 if(!String.IsNullOrEmpty(serverWarmUpEnabled))
                 {
-                    bool ipServerWarmUpEnabled = false;
-                    if(Boolean.TryParse(serverWarmUpEnabled,out ipServerWarmUpEnabled) && ipServerWarmUpEnabled)
+                    bool isServerWarmUpEnabled = false;
+                    if(Boolean.TryParse(serverWarmUpEnabled,out isServerWarmUpEnabled) && isServerWarmUpEnabled)
                     {
-                        PerformPruning.isSearchServerWarmUpOnly = ipServerWarmUpEnabled;
+                        PerformPruning.isSearchServerWarmUpOnly = isServerWarmUpEnabled;
                     }
                 }
 
